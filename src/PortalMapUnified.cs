@@ -163,7 +163,7 @@ namespace PortalMap
             Enabled = PortalMapConfig.Bind(config, "6 - Portal Proximity VFX",
                 "Enable VFX on proximity without paired target", true,
                 "If on, a portal's glow VFX turns on when a teleportable player is nearby, even if the portal has no paired/connected target portal.",
-                synced: true);
+                synchronized: true);
         }
         [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.UpdatePortal))]
         [HarmonyPostfix]
@@ -239,7 +239,7 @@ namespace PortalMap
             ZDO zdo = ZDOMan.instance.GetZDO(portalId);
             Player player = Player.m_localPlayer;
             if (zdo == null || player == null) return false;
-            if (!player.IsTeleportable(CanCarryAllItems()))
+            if (!player.IsTeleportable(CanCarryAllItems(zdo)))
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
                 return false;
@@ -259,13 +259,17 @@ namespace PortalMap
             player.TeleportTo(targetPos, rot, distantTeleport: true);
             return true;
         }
-        // Any item may be carried when the option is on and the entry portal
-        // is a stone portal.
-        private static bool CanCarryAllItems()
+        // Any item may be carried as the ore setting allows: never when Blocked,
+        // always with All, when the entry portal is a stone portal with StoneToAll,
+        // and with StoneToStone only when the destination is a stone portal too.
+        private static bool CanCarryAllItems(ZDO destination)
         {
-            if (!PortalMapGeneralConfig.AllowOreBetweenStonePortals.Value) return false;
+            StoneOreMode mode = PortalMapGeneralConfig.StoneOreTransport.Value;
+            if (mode == StoneOreMode.Blocked) return false;
+            if (mode == StoneOreMode.All) return true;
             ZDO origin = ZDOMan.instance.GetZDO(PortalMapSession.EntryPortalId);
-            return origin != null && PortalMapGeneralConfig.IsStonePortal(origin);
+            if (origin == null || !PortalMapGeneralConfig.IsStonePortal(origin)) return false;
+            return mode == StoneOreMode.StoneToAll || PortalMapGeneralConfig.IsStonePortal(destination);
         }
     }
     
