@@ -7,7 +7,6 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using PortalMap;
 using UnityEngine;
 using Xunit;
 
