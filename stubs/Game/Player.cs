@@ -11,11 +11,6 @@ public interface Interactable
     bool Interact(Humanoid user, bool hold, bool alt);
 }
 
-public interface Hoverable
-{
-    string GetHoverText();
-}
-
 public class Character : MonoBehaviour
 {
 }

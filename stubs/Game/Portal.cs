@@ -25,7 +25,7 @@ public class Piece : MonoBehaviour
     public long GetCreator() => m_creator;
 }
 
-public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
+public class TeleportWorld : MonoBehaviour, Interactable
 {
     public ZNetView m_nview;
     public Transform m_proximityRoot;

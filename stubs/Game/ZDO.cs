@@ -70,7 +70,6 @@ public class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
 }
 

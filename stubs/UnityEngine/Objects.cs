@@ -71,7 +71,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => (T)(object)m_components.FirstOrDefault(c => c is T && !c.m_destroyed);
-        public T[] GetComponents<T>() => m_components.Where(c => c is T && !c.m_destroyed).Cast<T>().ToArray();
 
         public T GetComponentInParent<T>()
         {
@@ -158,8 +157,6 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
 
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public Transform Find(string n) => m_children.FirstOrDefault(c => c.gameObject.name == n);
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
     }
