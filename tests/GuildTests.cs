@@ -16,8 +16,6 @@ public class BareSkillTree : BaseUnityPlugin { }
 
 public class GuildTests : GameTest
 {
-    private const string NoAccess = "이 포탈은 이용 권한이 없습니다.";
-
     public GuildTests(World world) : base(world) => Sources();
 
     /// <summary>
@@ -48,16 +46,6 @@ public class GuildTests : GameTest
     {
         API.OwnGuild = new Guild();
         foreach (var id in ids) API.OwnGuild.Members[new PlayerReference { id = id }] = new GuildMember();
-    }
-
-    /// <summary>Walks into the entry portal, clicks the target's spot, returns whether the player moved.</summary>
-    private bool Teleports(GameObject entry, GameObject target)
-    {
-        Me.transform.position = Vector3.zero;
-        Enter(entry);
-        ClickMap(Zdo(target).GetPosition());
-        Minimap.instance.SetMapMode(Minimap.MapMode.Small);
-        return Me.transform.position != Vector3.zero;
     }
 
     [Fact]

@@ -6,8 +6,6 @@ namespace PortalMap.Tests;
 
 public class SessionTests : GameTest
 {
-    private const string NoAccess = "이 포탈은 이용 권한이 없습니다.";
-
     public SessionTests(World world) : base(world) { }
 
     [Fact]
@@ -137,14 +135,7 @@ public class SessionTests : GameTest
         PortalMapGeneralConfig.StoneOreTransport.Value = mode;
         Me.GetInventory().AddItem(Item("CopperOre", "$item_copperore", teleportable: false), 5);
         var portals = new[] { "portal_stone", "portal_wood" }.ToDictionary(p => p, p => Place(p, new Vector3(p.Length * 100f, 0f, 0f)));
-        bool Teleports(string from, string to)
-        {
-            Me.transform.position = Vector3.zero;
-            Enter(portals[from]);
-            ClickMap(Zdo(portals[to]).GetPosition());
-            Minimap.instance.SetMapMode(Minimap.MapMode.Small);
-            return Me.transform.position != Vector3.zero;
-        }
+        bool Teleports(string from, string to) => this.Teleports(portals[from], portals[to]);
 
         Assert.Equal(new[] { stoneToStone, stoneToWood, woodToStone, woodToWood },
             new[] { Teleports("portal_stone", "portal_stone"), Teleports("portal_stone", "portal_wood"),
@@ -169,16 +160,12 @@ public class SessionTests : GameTest
     {
         Me.GetInventory().AddItem(Item("GreydwarfEye", "$item_greydwarfeye"), 1);
         var entry = Place("portal_wood", Vector3.zero);
-        Place("portal_wood", new Vector3(100f, 0f, 0f));
+        var target = Place("portal_wood", new Vector3(100f, 0f, 0f));
         string Try(bool enabled, int cost, string prefab)
         {
             (PortalFuel.Enabled.Value, PortalFuel.Cost.Value, PortalFuel.ItemPrefab.Value) = (enabled, cost, prefab);
-            Me.transform.position = Vector3.zero;
             Me.m_lastMessage = null;
-            Enter(entry);
-            ClickMap(new Vector3(100f, 0f, 0f));
-            Minimap.instance.SetMapMode(Minimap.MapMode.Small);
-            return Me.transform.position == Vector3.zero ? Me.m_lastMessage : "moved";
+            return Teleports(entry, target) ? "moved" : Me.m_lastMessage;
         }
 
         Assert.Equal("Not enough $item_greydwarfeye (2 required).", Try(true, 2, "GreydwarfEye"));

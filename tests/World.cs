@@ -91,6 +91,18 @@ public abstract class GameTest : IDisposable
         return Build(prefab, pos, yaw, zdo);
     }
 
+    protected const string NoAccess = "이 포탈은 이용 권한이 없습니다.";
+
+    /// <summary>Walks into the entry portal, clicks the target's spot, returns whether the player moved.</summary>
+    protected bool Teleports(GameObject entry, GameObject target)
+    {
+        Me.transform.position = Vector3.zero;
+        Enter(entry);
+        ClickMap(Zdo(target).GetPosition());
+        Minimap.instance.SetMapMode(Minimap.MapMode.Small);
+        return Me.transform.position != Vector3.zero;
+    }
+
     protected static ZDO Zdo(GameObject portal) => portal.GetComponent<ZNetView>().GetZDO();
     protected static TeleportWorld Tw(GameObject portal) => portal.GetComponent<TeleportWorld>();
     protected static void Step(int frames = 1) { for (var i = 0; i < frames; i++) Frames.Step(); }

@@ -80,7 +80,7 @@ public class Minimap : MonoBehaviour
     /// <summary>Counts only pins with m_save, measured on the ground plane.</summary>
     public PinData GetClosestPin(Vector3 pos, float radius)
     {
-        float Dist(PinData p) => new Vector2(p.m_pos.x - pos.x, p.m_pos.z - pos.z) is var d ? Mathf.Sqrt(d.x * d.x + d.y * d.y) : 0f;
+        float Dist(PinData p) => Vector3.Distance(new Vector3(p.m_pos.x, 0f, p.m_pos.z), new Vector3(pos.x, 0f, pos.z));
         return m_pins.Where(p => p.m_save && Dist(p) < radius).OrderBy(Dist).FirstOrDefault();
     }
 
