@@ -36,7 +36,7 @@ public static class PortalFullSync
     static void OnPortalRegistered(ZDO zdo)
     {
         if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
-        if (!PortalMapGeneralConfig.IsEligiblePortal(zdo)) return;
+        if (!ZDOMan.instance.GetPortalList().Contains(zdo) || !PortalMapGeneralConfig.IsEligiblePortal(zdo)) return;
 
         ZDOMan.instance.ForceSendZDO(zdo.m_uid);
     }

@@ -41,6 +41,10 @@ public class SyncTests : GameTest
         var queue = Connect(7002L);
         Frames.Run(5.1f);
         Assert.DoesNotContain(Zdo(custom).m_uid, queue);
+        PortalMapGeneralConfig.LimitToVanillaPortals.Value = false;
+        var barrel = new GameObject("barrel(Clone)").AddComponent<ZNetView>();
+        Assert.DoesNotContain(barrel.GetZDO().m_uid, queue);
+        ZNetScene.instance.Destroy(barrel.gameObject);
 
         ZNet.instance.m_isServer = false;
         try
