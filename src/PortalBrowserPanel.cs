@@ -63,10 +63,10 @@ namespace PortalMap
         [HarmonyPostfix]
         private static void OnSetMapMode(Minimap.MapMode mode)
         {
-            if (!Enabled.Value) return;
+            // With the setting off the panel is never shown, and one built earlier is hidden.
             // The panel is shown only on the large map while a session is active. Any other mode
             // hides it, and switching to the small map after a teleport lands here too.
-            if (mode == Minimap.MapMode.Large && PortalMapSession.Active)
+            if (Enabled.Value && mode == Minimap.MapMode.Large && PortalMapSession.Active)
             {
                 EnsurePanel();
                 _panel!.SetActive(true);
