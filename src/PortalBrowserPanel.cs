@@ -225,9 +225,14 @@ namespace PortalMap
             if (_portalListParent == null) return;
 
             // Destroying every child also removes the dividers, headers and blank lines. `_rows`
-            // is cleared in step so that no stale references remain.
+            // is cleared in step so that no stale references remain. Destroy waits for the end of
+            // the frame, so each child is first deactivated to keep it out of the forced layout
+            // rebuild in `ScrollToSelection`.
             foreach (Transform child in _portalListParent)
+            {
+                child.gameObject.SetActive(false);
                 UnityEngine.Object.Destroy(child.gameObject);
+            }
             _rows.Clear();
 
             var portals = GetVisiblePortals()

@@ -119,6 +119,18 @@ public class BrowserTests : GameTest
         Assert.Equal("Hall", Selected());
         for (var i = 0; i < 12; i++) Pad("JoyDPadDown");
         Assert.Equal("Rock", Selected());
+
+        // Favouriting the last row lists it first: the list scrolls up to where it now stands.
+        var view = (RectTransform)Panel.Find("PortalListScroll");
+        var content = (RectTransform)view.Find("Content");
+        view.sizeDelta = new Vector2(0f, 60f);
+        Pad("JoyDPadUp");
+        Pad("JoyDPadDown");
+        Pad("JoyButtonY");
+        LayoutRebuilder.ForceRebuildLayoutImmediate(content);
+        var top = -((RectTransform)Line("공개 - Rock")).anchoredPosition.y;
+        Assert.InRange(top, content.anchoredPosition.y, content.anchoredPosition.y + 40f);
+        Pad("JoyButtonY");
     }
 
     [Fact]

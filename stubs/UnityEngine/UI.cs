@@ -103,7 +103,21 @@ namespace UnityEngine.UI
 
     public static class LayoutRebuilder
     {
-        /// <summary>No layout is computed here: rows keep the positions the code gave them.</summary>
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+        /// <summary>Stacks the root's active children top-down by their layout heights and the
+        /// group's spacing, as the engine's vertical layout does; nothing else is laid out.</summary>
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            var group = layoutRoot.GetComponent<VerticalLayoutGroup>();
+            var y = group == null ? 0f : group.padding.top;
+            foreach (Transform t in layoutRoot)
+            {
+                if (!(t is RectTransform child) || !child.gameObject.activeSelf) continue;
+                var le = child.GetComponent<LayoutElement>();
+                var height = le == null ? 0f : System.Math.Max(le.minHeight, le.preferredHeight);
+                child.anchoredPosition = new Vector2(child.anchoredPosition.x, -y);
+                child.sizeDelta = new Vector2(child.sizeDelta.x, height);
+                y += height + (group == null ? 0f : group.spacing);
+            }
+        }
     }
 }
