@@ -523,7 +523,9 @@ namespace PortalMap
                 validPortalIds.Add(zdo.m_uid);
                 bool shouldShow = PortalAccessEvaluator.HasAccess(zdo, guildMemberIds);
                 bool shown = Pins.ContainsKey(zdo.m_uid);
-                if (shouldShow != shown) RefreshPin(zdo);
+                // A shown pin is also rebuilt when its decluttered position moved, e.g. because
+                // a portal joined or left its cluster.
+                if (shouldShow != shown || (shown && Pins[zdo.m_uid].m_pos != GetDisplayPosition(zdo))) RefreshPin(zdo);
             }
             // Clean up pins whose portals are no longer in the portal list.
             foreach (ZDOID staleId in Pins.Keys.Except(validPortalIds).ToList())
