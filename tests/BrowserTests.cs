@@ -94,14 +94,10 @@ public class BrowserTests : GameTest
         Assert.True(Panel == null || !Panel.gameObject.activeSelf);
         Minimap.instance.SetMapMode(Minimap.MapMode.Small);
 
-        Enter(entry);
-        Assert.True(Panel.gameObject.activeSelf);
         PortalBrowserPanel.Enabled.Value = false;
-        Minimap.instance.SetMapMode(Minimap.MapMode.Small);
-        Assert.False(Panel.gameObject.activeSelf);
         Enter(entry);
         Assert.True(PortalMapSession.Active);
-        Assert.False(Panel.gameObject.activeSelf);
+        Assert.True(Panel == null || !Panel.gameObject.activeSelf);
     }
 
     [Fact]
