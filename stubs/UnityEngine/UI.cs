@@ -1,5 +1,6 @@
 // Stand-in for Unity's UI, not Unity: components are plain holders of what the code sets; a
-// Button's onClick runs its listeners, and a pointer click reaches IPointerClickHandler components.
+// Button's onClick runs its listeners, a pointer click reaches IPointerClickHandler components, and
+// LayoutRebuilder stacks a vertical group's active children by their heights.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
