@@ -109,6 +109,9 @@ public class BrowserTests : GameTest
         Click("► 공개");
         Assert.Contains("Alpha", Lines());
 
+        var view = (RectTransform)Panel.Find("PortalListScroll");
+        var content = (RectTransform)view.Find("Content");
+        view.sizeDelta = new Vector2(0f, 60f);
         ZInput.UsingGamepad = true;
         Pad("JoyDPadUp");
         Pad("JoyDPadUp");
@@ -117,11 +120,6 @@ public class BrowserTests : GameTest
         Assert.Equal("Rock", Selected());
 
         // Favouriting the last row lists it first: the list scrolls up to where it now stands.
-        var view = (RectTransform)Panel.Find("PortalListScroll");
-        var content = (RectTransform)view.Find("Content");
-        view.sizeDelta = new Vector2(0f, 60f);
-        Pad("JoyDPadUp");
-        Pad("JoyDPadDown");
         Pad("JoyButtonY");
         LayoutRebuilder.ForceRebuildLayoutImmediate(content);
         var top = -((RectTransform)Line("공개 - Rock")).anchoredPosition.y;
