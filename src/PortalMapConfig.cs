@@ -10,11 +10,11 @@ namespace PortalMap;
 
 public static class PortalMapConfig
 {
-    public static readonly ConfigSync ConfigSync = new("PotalMap")
+    public static readonly ConfigSync ConfigSync = new(PortalMapPlugin.ModName)
     {
-        DisplayName = "PotalMap",
-        CurrentVersion = "1.0.14",
-        MinimumRequiredVersion = "1.0.14"
+        DisplayName = PortalMapPlugin.ModName,
+        CurrentVersion = PortalMapPlugin.ModVersion,
+        MinimumRequiredVersion = PortalMapPlugin.ModVersion
     };
 
     /// <summary>
