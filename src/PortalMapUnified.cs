@@ -577,9 +577,9 @@ namespace PortalMap
                 var myNormalizedId = PlayerIdentity.GetMyNormalizedId();
                 if (GetOwnerIdNormalized(zdo) != myNormalizedId)
                 {
-                    var oldHash = GetOwnerIdNormalized(zdo);
+                    var oldNormalizedId = GetOwnerIdNormalized(zdo);
                     SetOwner(zdo, GetOwnerCharId(zdo), GetOwnerName(zdo), myNormalizedId);
-                    PortalMapPlugin.Log.LogInfo($"[PortalZdoFields] Backfilled stale OwnerIdNormalized for portal {zdo.m_uid} ('{oldHash}' -> '{myNormalizedId}').");
+                    PortalMapPlugin.Log.LogInfo($"[PortalZdoFields] Backfilled stale OwnerIdNormalized for portal {zdo.m_uid} ('{oldNormalizedId}' -> '{myNormalizedId}').");
                 }
                 return;
             }
