@@ -46,8 +46,7 @@ namespace PortalMap
                 using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
                 {
                     s.CopyTo(ms);
-                    byte[] bytes = ms.ToArray();
-                    AssetBundle bundle = AssetBundle.LoadFromMemory(bytes);
+                    AssetBundle bundle = AssetBundle.LoadFromMemory(ms.ToArray());
                     if (bundle == null)
                     {
                         PortalMapPlugin.Log.LogWarning("[PortalPinAssets] AssetBundle.LoadFromMemory returned null.");
@@ -70,8 +69,7 @@ namespace PortalMap
         /// </summary>
         private static Sprite TryReuseAlreadyLoadedBundle()
         {
-            IEnumerable<AssetBundle> loaded = AssetBundle.GetAllLoadedAssetBundles();
-            foreach (AssetBundle bundle in loaded)
+            foreach (AssetBundle bundle in AssetBundle.GetAllLoadedAssetBundles())
             {
                 if (bundle == null) continue;
                 try
@@ -132,8 +130,7 @@ namespace PortalMap
             Texture2D[] textures = bundle.LoadAllAssets<Texture2D>();
             if (textures.Length > 0) return TextureToSprite(textures[0]);
 
-            GameObject[] prefabs = bundle.LoadAllAssets<GameObject>();
-            foreach (GameObject p in prefabs)
+            foreach (GameObject p in bundle.LoadAllAssets<GameObject>())
             {
                 SpriteRenderer sr = p.GetComponentInChildren<SpriteRenderer>(true);
                 if (sr != null && sr.sprite != null) return sr.sprite;
@@ -222,7 +219,7 @@ namespace PortalMap
             if (!PortalMapGeneralConfig.IsEligiblePortal(__instance.gameObject)) return true;
 
             ZDO zdo = nview.GetZDO();
-            if (!PlayerIdentity.TryGetOnlinePlayerIdentity(sender, out long senderCharId, out string senderDisplayName)) return false;
+            if (!PlayerIdentity.TryGetOnlinePlayerIdentity(sender, out long senderCharId, out _)) return false;
             PlayerIdentity.TryGetOnlineNormalizedId(sender, out string senderIdNormalized);
             return PortalAccessEvaluator.CanManage(zdo, senderCharId, senderIdNormalized);
         }
