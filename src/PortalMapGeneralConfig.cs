@@ -69,9 +69,9 @@ public static class PortalMapGeneralConfig
         DeclutterPortalPins = PortalMapConfig.Bind(config, "1 - General", "Declutter portal pins", true,
             "If on, portal pins that are close together on the map are spread into a small circle so their icons/names don't overlap.");
         PinClusterRadius = PortalMapConfig.Bind(config, "1 - General", "Pin cluster radius", 15f,
-            $"Portals within this many meters of each other are treated as one cluster for pin decluttering.");
+            "Portals within this many meters of each other are treated as one cluster for pin decluttering.");
         PinSpreadRadius = PortalMapConfig.Bind(config, "1 - General", "Pin spread radius", 10f,
-            $"How far apart (in meters) clustered portal pins are spread on the map.");
+            "How far apart (in meters) clustered portal pins are spread on the map.");
         // Defaults to StoneToStone, where ore passes only when both the entered portal and the
         // destination are stone portals.
         StoneOreTransport = PortalMapConfig.Bind(config, "1 - General", "Stone Portal ore transport", StoneOreMode.StoneToStone,

@@ -29,7 +29,7 @@ public class PortalMapPlugin : BaseUnityPlugin
 
     private void Awake()
     {
-        Log = base.Logger;
+        Log = Logger;
 
         var lockConfig = PortalMapConfig.Bind(Config, "1 - General", "Lock Configuration", true,
             "If on, the configuration is locked and can be changed by server admins only.");
