@@ -83,7 +83,7 @@ public class SessionTests : GameTest
     public void Clicking_a_portal_pin_in_a_session_teleports_in_front_of_that_portal()
     {
         var entry = Place("portal_wood", Vector3.zero);
-        var target = Place("portal_wood", new Vector3(100f, 0f, 50f), "Target", yaw: 90f);
+        Place("portal_wood", new Vector3(100f, 0f, 50f), "Target", yaw: 90f);
 
         ClickMap(new Vector3(100f, 0f, 50f));
         Assert.Equal(Vector3.zero, Me.transform.position);
